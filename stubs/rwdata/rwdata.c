@@ -81,7 +81,7 @@ static int dta_close( Dta *dta )
 static int dta_open( Dta *dta, uint32_t keyA, uint32_t keyB )
 {
     char path[4096];
-    uint8_t head[20], item[28], fileHeader[4096];
+    uint8_t head[20], fileHeader[4096], *table = NULL;
 
     if ( dta->isOpened )
         dta_close( dta );
@@ -95,41 +95,46 @@ static int dta_open( Dta *dta, uint32_t keyA, uint32_t keyB )
     fseek( dta->fileHandle, 0, SEEK_END );
     long fileSize = ftell( dta->fileHandle );
     if ( fseek( dta->fileHandle, 0, SEEK_SET ) != 0 || fread( head, 1, 4, dta->fileHandle ) != 4 )
-        return !dta_close( dta );
+        goto fail;
     dta->version = le32( head ) == 809784137 ? 0 : 1;
     int nameAt = dta->version == 0 ? 24 : 28;
     if ( !read_piece( dta, 4, dta->version == 0 ? 16 : 20, head ) )
-        return !dta_close( dta );
+        goto fail;
 
     int32_t numFiles = le32( head ), tableOffset = le32( head + 4 );
     if ( numFiles < 0 || tableOffset < 0 || (long)tableOffset + 28L * numFiles > fileSize )
-        return !dta_close( dta );
+        goto fail;
 
+    table = malloc( 28 * (size_t)numFiles + 1 );
     dta->entries = calloc( numFiles ? numFiles : 1, sizeof( Entry ) );
+    if ( !read_piece( dta, tableOffset, 28 * numFiles, table ) )
+        goto fail;
+
     for ( int32_t i = 0; i < numFiles; ++i ) {
         Entry *entry = &dta->entries[i];
-        /* The table is decrypted as one piece, so each item starts at key byte i * 28 % 8 */
-        if ( fseek( dta->fileHandle, tableOffset + 28L * i, SEEK_SET ) != 0 || fread( item, 1, 28, dta->fileHandle ) != 28 )
-            return !dta_close( dta );
-        decrypt( dta, item, 28, i * 28 );
-
-        int32_t start = le32( item + 4 ), end = le32( item + 8 );
+        int32_t start = le32( table + 28 * i + 4 ), end = le32( table + 28 * i + 8 );
         if ( end - start < 33 || end - start > (int32_t)sizeof( fileHeader ) || !read_piece( dta, start, end - start, fileHeader ) )
-            return !dta_close( dta );
+            goto fail;
 
         int nameLength = fileHeader[nameAt];
         entry->size = le32( fileHeader + 16 );
         entry->offset = end;
         if ( 32 + nameLength > end - start || entry->size < 0 || (long)end + entry->size > fileSize )
-            return !dta_close( dta );
+            goto fail;
         memcpy( entry->name, fileHeader + 32, nameLength );
         dta->count = i + 1;
     }
 
+    free( table );
     dta->isOpened = 1;
     dta->next = mounted;
     mounted = dta;
     return 1;
+
+fail:
+    free( table );
+    dta_close( dta );
+    return 0;
 }
 
 static void *vtable[10] = { NULL, NULL, (void *)dta_close, NULL, NULL, (void *)dta_open, NULL, NULL, NULL, NULL };
