@@ -137,7 +137,10 @@ namespace Unpacker
 
         private void backgroundWorker1_RunWorkerCompleted( object sender, System.ComponentModel.RunWorkerCompletedEventArgs e )
         {
-            SystemSounds.Asterisk.Play();
+            if ( e.Error != null )
+                ShowError( "Unpacking failed: {0}", e.Error.Message );
+            else
+                SystemSounds.Asterisk.Play();
 
             progressBar.Value = 0;
             progressBar.Visible = false;
