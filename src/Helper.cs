@@ -147,8 +147,10 @@ namespace Unpacker
 
             // Open file
             var hFile = dtaOpen( filename, false );
-            if ( hFile.ToInt32() == -1 )
+            if ( hFile.ToInt32() == -1 ) {
+                vTable.Close( hClass );
                 return ShowError( "Opening archive '{0}' failed.", filename );
+            }
 
             // Check the archive signature
             bool isHnDArchive = BitConverter.ToInt32( Read( hFile, 4 ), 0 ) == 809784137;
