@@ -28,8 +28,8 @@ namespace Unpacker
             // They're exactly the same pointers so just pass ptr to this.
 
             [UnmanagedFunctionPointer( System.Runtime.InteropServices.CallingConvention.ThisCall ) ]
-            public delegate Int32 DesctructorDelegate( IntPtr pThis, bool unk );
-            public DesctructorDelegate Destructor;
+            public delegate Int32 DestructorDelegate( IntPtr pThis, bool unk );
+            public DestructorDelegate Destructor;
 
             [UnmanagedFunctionPointer( CallingConvention.ThisCall ) ]
             public delegate Int32 ConstructorDelegate( IntPtr pThis );
