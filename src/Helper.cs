@@ -206,10 +206,10 @@ namespace Unpacker
                     s_filename = Path.ChangeExtension( s_filename, ".ver" );
 
                 // Save file
-                var fName = Path.GetDirectoryName( s_filename );
+                var dirName = Path.GetDirectoryName( s_filename );
 
-                if ( fName.Length != 0 )
-                    Directory.CreateDirectory( fName ); // In case dirs don't exist
+                if ( dirName.Length != 0 )
+                    Directory.CreateDirectory( dirName ); // In case dirs don't exist
 
                 using ( var writer = new BinaryWriter( File.Open( s_filename, FileMode.Create ) ) ) {
                     writer.Write( data );
