@@ -187,14 +187,14 @@ namespace Unpacker
                 var u_size      = BitConverter.ToInt32( fileHeader, 16 );
                 var ft_time     = DateTime.FromFileTime( BitConverter.ToInt64( fileHeader, 8 ) );
 
-                IntPtr hArchive = dtaOpen( s_filename, true );
+                IntPtr hEntry = dtaOpen( s_filename, true );
 
-                if ( hArchive.ToInt32() == -1 )
+                if ( hEntry.ToInt32() == -1 )
                     continue;
 
-                var data = Read( hArchive, u_size );
+                var data = Read( hEntry, u_size );
 
-                dtaClose( hArchive );
+                dtaClose( hEntry );
 
                 s_filename = Path.Combine( outDir, s_filename );
 
