@@ -48,7 +48,7 @@ namespace Unpacker
             public GetKeyDelegate GetKey;
 
             [UnmanagedFunctionPointer( System.Runtime.InteropServices.CallingConvention.ThisCall ) ]
-            public delegate bool OpenDelegate( IntPtr pThis, UInt32 a, UInt32 b );
+            public delegate bool OpenDelegate( IntPtr pThis, UInt32 keyA, UInt32 keyB );
             public OpenDelegate Open;
 
             [UnmanagedFunctionPointer( System.Runtime.InteropServices.CallingConvention.ThisCall ) ]
