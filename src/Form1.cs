@@ -10,7 +10,7 @@ namespace Unpacker
     public partial class Form1 : Form
     {
         private int _gameID;
-        // Dictionary<gameID, Dictionary<archive, hash[]>>
+        // Dictionary<gameID, Dictionary<archive, keys[]>>
         private Dictionary<int, Dictionary<string, UInt32[]>> data = new Dictionary<int, Dictionary<string, UInt32[]>>
             {
                 { 0, new Dictionary<string, UInt32[]>
@@ -95,7 +95,7 @@ namespace Unpacker
         private void btnUnpack_Click( object sender, EventArgs e )
         {
             var archive = cbArchive.SelectedItem.ToString();
-            var hash = data[_gameID][archive];
+            var keys = data[_gameID][archive];
 
             if ( !File.Exists( "rwdata.dll" ) ) {
                 ShowError( "Library 'rwdata.dll' missing." );
@@ -119,7 +119,7 @@ namespace Unpacker
             btnUnpack.Visible = false;
             progressBar.Visible = true;
 
-            backgroundWorker1.RunWorkerAsync( new object[] { archive, hash[0], hash[1], 
+            backgroundWorker1.RunWorkerAsync( new object[] { archive, keys[0], keys[1], 
                 cbOverwrite.Checked, tbOutDir.Text } );
         }
 
